@@ -269,7 +269,11 @@ namespace BrilaVel {
         static void OpenUrl(string url) {
             if (String.IsNullOrEmpty(url)) return;
             if (!url.StartsWith("http://") && !url.StartsWith("https://")) return;
-            try { System.Diagnostics.Process.Start(url); } catch { }
+            try { System.Diagnostics.Process.Start(url); }
+            catch {
+                // no Mono (Linux) o shell nao abre URL: passa para o xdg-open
+                try { System.Diagnostics.Process.Start("xdg-open", url); } catch { }
+            }
         }
 
         string ClientExePath {

@@ -14,7 +14,7 @@ namespace BrilaVel {
         static void Main(string[] args) {
             bool relaunched = Array.IndexOf(args, "--updated") >= 0;
             bool created;
-            using (var mutex = new Mutex(true, "BrilaVel_" + Util.Dir.GetHashCode(), out created)) {
+            using (var mutex = new Mutex(true, "BrilaVel_" + Util.GameDir.GetHashCode(), out created)) {
                 if (!created) {
                     if (!relaunched) return;
                     // An abandoned mutex still passes ownership to this thread, so it counts as
