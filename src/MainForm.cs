@@ -222,8 +222,8 @@ namespace BrilaVel {
             return l;
         }
 
-        Button SmallButton(string text, int x, int w2, int w) {
-            Button b = new Button { Text = text, Left = x, Top = w2, Width = w, Height = 28,
+        Button SmallButton(string text, int x, int y, int w) {
+            Button b = new Button { Text = text, Left = x, Top = y, Width = w, Height = 28,
                 FlatStyle = FlatStyle.Flat, BackColor = ClrPanel, ForeColor = ClrText, Cursor = Cursors.Hand };
             b.FlatAppearance.BorderColor = Color.FromArgb(60, 68, 92);
             Controls.Add(b);
