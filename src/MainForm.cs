@@ -462,9 +462,9 @@ namespace BrilaVel {
             for (int attempt = 1; ; attempt++) {
                 string url = (attempt == 1) ? baseUrl : (baseUrl + "&r=" + attempt);
                 long reported = 0;
-                Action<long> add = delegate (long done) {
-                    Interlocked.Add(ref reported, done);
-                    addBytes(done);
+                Action<long> add = delegate (long delta) {
+                    Interlocked.Add(ref reported, delta);
+                    addBytes(delta);
                 };
                 try {
                     bool segmented = false;
