@@ -269,10 +269,10 @@ namespace BrilaVel {
         static void OpenUrl(string url) {
             if (String.IsNullOrEmpty(url)) return;
             if (!url.StartsWith("http://") && !url.StartsWith("https://")) return;
-            try { System.Diagnostics.Process.Start(url); }
+            try { Process.Start(url); }
             catch {
                 // no Mono (Linux) o shell nao abre URL: passa para o xdg-open
-                try { System.Diagnostics.Process.Start("xdg-open", url); } catch { }
+                try { Process.Start("xdg-open", url); } catch { }
             }
         }
 
@@ -495,7 +495,7 @@ namespace BrilaVel {
                     addBytes(-Interlocked.Read(ref reported));
                     Util.Log("download " + f.Path + " tentativa " + attempt + ": " + ex.Message);
                     if (attempt >= 4) throw;
-                    System.Threading.Thread.Sleep(1500);
+                    Thread.Sleep(1500);
                 }
             }
         }
@@ -595,7 +595,7 @@ namespace BrilaVel {
                 try { File.Move(newPath, exe); }
                 catch { try { File.Move(oldPath, exe); } catch { } throw; }
 
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, "--updated")
+                Process.Start(new ProcessStartInfo(exe, "--updated")
                     { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) });
                 Ui(delegate { Close(); });
                 return true;
@@ -615,7 +615,7 @@ namespace BrilaVel {
                 return;
             }
             try {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path)
+                Process.Start(new ProcessStartInfo(path)
                     { WorkingDirectory = dir, UseShellExecute = false });
                 Close();
             } catch (Exception ex) {
