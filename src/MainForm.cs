@@ -14,7 +14,7 @@ namespace BrilaVel {
     internal class MainForm : Form {
 
         const long BigFile = 24L * 1024 * 1024;
-        const int Workers = 6;
+        internal const int Workers = 6;
 
         static readonly Color ClrBg = Color.FromArgb(14, 17, 27);
         static readonly Color ClrPanel = Color.FromArgb(24, 29, 44);

@@ -9,8 +9,8 @@ namespace BrilaVel {
     internal static class Net {
 
         public static void Init() {
-            // 6 downloads em paralelo, cada arquivo grande em 6 partes
-            ServicePointManager.DefaultConnectionLimit = 6 * 6;
+            // Workers arquivos em paralelo, cada arquivo grande em Workers partes
+            ServicePointManager.DefaultConnectionLimit = MainForm.Workers * MainForm.Workers;
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         }
 
